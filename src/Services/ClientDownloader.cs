@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using SWGLauncher.Models;
-using MonoPatch;
 namespace SWGLauncher.Services;
 
 /// <summary>

@@ -81,8 +81,7 @@ public class ClientDownloaderTests
         dir.Write("game/bottom.tre", "TREE");
         dir.Write("game/old.tre", "old");
         // The client exe carries the launcher's own edits, which don't make it a wrong file.
-        string exe = dir["game/SWGEmu.exe"];
-        File.WriteAllBytes(exe, stockExe);
+        string exe = dir.Write("game/SWGEmu.exe", stockExe);
         ExePatcher.SetFrameRateLimit(exe, 60f);
         ExePatcher.SetLargeAddressAware(exe, true);
         await using var server = await StandIn.StartAsync(dir["www"]);

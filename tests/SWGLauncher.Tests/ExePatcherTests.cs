@@ -9,8 +9,7 @@ public class ExePatcherTests
     {
         using var dir = new TempDir();
         byte[] stock = TestFiles.Exe();
-        string exe = dir["client.exe"];
-        File.WriteAllBytes(exe, stock);
+        string exe = dir.Write("client.exe", stock);
 
         Assert.True(ExePatcher.SetLargeAddressAware(exe, true));
         Assert.Equal(0x0020, TestFiles.Characteristics(exe) & 0x0020);
@@ -25,8 +24,7 @@ public class ExePatcherTests
     {
         using var dir = new TempDir();
         byte[] stock = TestFiles.Exe();
-        string exe = dir["client.exe"];
-        File.WriteAllBytes(exe, stock);
+        string exe = dir.Write("client.exe", stock);
 
         Assert.True(ExePatcher.SetFrameRateLimit(exe, 60f));
         ExePatcher.SetLargeAddressAware(exe, true);
@@ -42,8 +40,7 @@ public class ExePatcherTests
     {
         using var dir = new TempDir();
         byte[] other = TestFiles.Exe(frameRateSite: false);
-        string exe = dir["client.exe"];
-        File.WriteAllBytes(exe, other);
+        string exe = dir.Write("client.exe", other);
 
         Assert.False(ExePatcher.SetFrameRateLimit(exe, 60f));
         Assert.Equal(other, File.ReadAllBytes(exe));

@@ -17,7 +17,7 @@ public class LauncherUpdaterTests
         string support = Path.Combine(launcherDir, "updater-test-support.txt");
         File.Delete(support);
         using var dir = new TempDir();
-        PatcherTests.Manifest(dir, "www/launcher/patch-manifest.json", ("updater-test-support.txt", "support"));
+        TestFiles.Manifest(dir, "www/launcher/patch-manifest.json", ("updater-test-support.txt", "support"));
         dir.Write("www/launcher/updater-test-support.txt", "support");
         var server = await StandIn.StartAsync(dir["www"]);
         var config = new LauncherConfig { LauncherUpdateUrl = server.Url + "launcher/patch-manifest.json" };

@@ -1,6 +1,4 @@
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 using SWGLauncher.Models;
 using SWGLauncher.Services;
 
@@ -10,27 +8,12 @@ public class PatcherTests
 {
     private static readonly CancellationToken Ct = TestContext.Current.CancellationToken;
 
-    /// <summary>Writes a patch-manifest.json that lists these files with these contents.</summary>
-    public static string Manifest(TempDir dir, string path, params (string Path, string Text)[] files)
-    {
-        var manifest = new PatchManifest
-        {
-            Files = files.Select(f => new PatchFile
-            {
-                Path = f.Path,
-                Sha256 = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(f.Text))),
-                Size = System.Text.Encoding.UTF8.GetByteCount(f.Text),
-            }).ToList(),
-        };
-        return dir.Write(path, JsonSerializer.Serialize(manifest, LauncherConfig.JsonOptions));
-    }
-
     [Fact]
     public async Task Run_DownloadsWhatDiffersAndReturnsEveryPath()
     {
         using var dir = new TempDir();
         // current.tre is not served, so it can only stay as it is.
-        Manifest(dir, "www/patch/patch-manifest.json", ("current.tre", "current"), ("data/new.tre", "new"));
+        TestFiles.Manifest(dir, "www/patch/patch-manifest.json", ("current.tre", "current"), ("data/new.tre", "new"));
         dir.Write("www/patch/data/new.tre", "new");
         string game = Path.GetDirectoryName(dir.Write("game/current.tre", "current"))!;
         await using var server = await StandIn.StartAsync(dir["www"]);
@@ -41,7 +24,7 @@ public class PatcherTests
         Assert.Equal(["current.tre", "data/new.tre"], paths);
         Assert.Equal("new", File.ReadAllText(Path.Combine(game, "data", "new.tre")));
 
-        Manifest(dir, "www/patch/patch-manifest.json", ("../outside.tre", "x"));
+        TestFiles.Manifest(dir, "www/patch/patch-manifest.json", ("../outside.tre", "x"));
         await Assert.ThrowsAsync<InvalidDataException>(() => Patcher.RunAsync(config, game, new HttpClient(), new Reports(), Ct));
     }
 

@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using SWGLauncher.Models;
 using StubServer;
@@ -27,6 +30,13 @@ public sealed class TempDir : IDisposable
     public string Write(string relative, string text)
     {
         File.WriteAllText(this[relative], text);
+        return this[relative];
+    }
+
+    /// <summary>Writes a file and returns its full path.</summary>
+    public string Write(string relative, byte[] contents)
+    {
+        File.WriteAllBytes(this[relative], contents);
         return this[relative];
     }
 
@@ -83,6 +93,21 @@ public static class TestFiles
             new byte[] { 0xC6, 0x45, 0x98, 0x01 }.CopyTo(exe, FrameRateValueOffset + 4);
         }
         return exe;
+    }
+
+    /// <summary>Writes a patch-manifest.json that lists these files with these contents.</summary>
+    public static string Manifest(TempDir dir, string path, params (string Path, string Text)[] files)
+    {
+        var manifest = new PatchManifest
+        {
+            Files = files.Select(f => new PatchFile
+            {
+                Path = f.Path,
+                Sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(f.Text))),
+                Size = Encoding.UTF8.GetByteCount(f.Text),
+            }).ToList(),
+        };
+        return dir.Write(path, JsonSerializer.Serialize(manifest, LauncherConfig.JsonOptions));
     }
 
     /// <summary>The Characteristics word of <see cref="Exe"/>'s file header.</summary>

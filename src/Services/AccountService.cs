@@ -61,8 +61,8 @@ public static partial class AccountService
     /// wording with true/false: false covers both an invalid submission and being
     /// unable to reach the server, and either way the player stays on the form.
     /// </summary>
-    public static Task<(bool ok, string message)> CreateAsync(HttpClient http, string username, string password)
-        => PostAsync(http, RegisterUrl, username, password);
+    public static Task<(bool ok, string message)> CreateAsync(HttpClient http, string username, string password, string url = RegisterUrl)
+        => PostAsync(http, url, username, password);
 
     private static async Task<(bool ok, string message)> PostAsync(HttpClient http, string url, string username, string password)
     {

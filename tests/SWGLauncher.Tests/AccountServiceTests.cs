@@ -22,39 +22,27 @@ public class AccountServiceTests
 
 public class AccountServiceCreateTests
 {
-    /// <summary>Sends the account server's requests to the stand-in, under <paramref name="target"/>.</summary>
-    private sealed class ToStandIn(Uri target) : DelegatingHandler(new HttpClientHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (request.RequestUri!.Host == new Uri(AccountService.RegisterUrl).Host)
-            {
-                request.RequestUri = new Uri(target, request.RequestUri.AbsolutePath.TrimStart('/'));
-            }
-            return base.SendAsync(request, ct);
-        }
-    }
-
     [Fact]
     public async Task Create_GivesTheServersAnswer()
     {
         using var dir = new TempDir();
         var server = await StandIn.StartAsync(dir.Folder("www"));
-        var http = new HttpClient(new ToStandIn(new Uri(server.Url)));
+        var http = new HttpClient();
+        string url = server.Url + "register.php";
 
-        var (ok, message) = await AccountService.CreateAsync(http, "Han_Solo", "secret1");
+        var (ok, message) = await AccountService.CreateAsync(http, "Han_Solo", "secret1", url);
         Assert.True(ok);
         Assert.Contains("created", message);
-        (ok, message) = await AccountService.CreateAsync(http, "han_solo", "secret1");
+        (ok, message) = await AccountService.CreateAsync(http, "han_solo", "secret1", url);
         Assert.False(ok);
         Assert.Contains("taken", message);
         // Another path gets the stand-in's 404, with no JSON of the server's.
-        (ok, message) = await AccountService.CreateAsync(new HttpClient(new ToStandIn(new Uri(server.Url + "nothing/"))), "Leia", "secret1");
+        (ok, message) = await AccountService.CreateAsync(http, "Leia", "secret1", server.Url + "nothing/register.php");
         Assert.False(ok);
         Assert.Contains("(404)", message);
 
         await server.DisposeAsync();
-        (ok, message) = await AccountService.CreateAsync(http, "Leia", "secret1");
+        (ok, message) = await AccountService.CreateAsync(http, "Leia", "secret1", url);
         Assert.False(ok);
         Assert.StartsWith("Couldn't reach", message);
     }

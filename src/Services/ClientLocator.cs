@@ -187,7 +187,9 @@ public static class ClientLocator
                         continue;
                     }
 
-                    string? where = sub?.GetValue("InstallLocation") as string;
+                    // Trimmed here, before the SWGEmu subfolder is joined to it, so a quoted or padded
+                    // location does not leave a quote inside the subfolder's path.
+                    string? where = (sub?.GetValue("InstallLocation") as string)?.Trim().Trim('"');
                     if (!string.IsNullOrEmpty(where))
                     {
                         folders.Add(where);

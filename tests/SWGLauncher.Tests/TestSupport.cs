@@ -27,17 +27,14 @@ public sealed class TempDir : IDisposable
     public string Folder(string relative) => Directory.CreateDirectory(Path.Combine(Root, relative)).FullName;
 
     /// <summary>Writes a file and returns its full path.</summary>
-    public string Write(string relative, string text)
-    {
-        File.WriteAllText(this[relative], text);
-        return this[relative];
-    }
+    public string Write(string relative, string text) => Write(relative, Encoding.UTF8.GetBytes(text));
 
     /// <summary>Writes a file and returns its full path.</summary>
     public string Write(string relative, byte[] contents)
     {
-        File.WriteAllBytes(this[relative], contents);
-        return this[relative];
+        string full = this[relative];
+        File.WriteAllBytes(full, contents);
+        return full;
     }
 
     public void Dispose() => Directory.Delete(Root, recursive: true);

@@ -148,7 +148,7 @@ public static class ClientDownloader
                     response.EnsureSuccessStatusCode();
 
                     await using (var rest = await response.Content.ReadAsStreamAsync(ct))
-                    await using (var dest = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
+                    await using (var dest = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, StreamHelper.DefaultCopyBuffer, useAsync: true))
                     {
                         await StreamHelper.CopyAsync(rest, dest, n => ReportProgress(n, "Downloading"), ct);
                     }
@@ -287,8 +287,8 @@ public static class ClientDownloader
                 if (!await MatchesAsync(source, file, config, ct))
                     return false;
 
-                await using var src = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
-                await using var dst = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true);
+                await using var src = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, StreamHelper.DefaultCopyBuffer, useAsync: true);
+                await using var dst = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, StreamHelper.DefaultCopyBuffer, useAsync: true);
                 await StreamHelper.CopyAsync(src, dst, onBytes, ct);
                 return true;
             }
@@ -323,7 +323,7 @@ public static class ClientDownloader
             }
 
             // Streamed rather than File.ReadAllBytes, since holding a whole game file just to hash it is waste.
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
+            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, StreamHelper.DefaultCopyBuffer, useAsync: true);
             byte[] hash = await MD5.HashDataAsync(stream, ct);
             return Convert.ToHexString(hash).Equals(file.Md5, StringComparison.OrdinalIgnoreCase);
         }

@@ -68,8 +68,8 @@ public static class ClientInstaller
             // Write to a temp name and only move it into place after the whole file is through, so a cancel or a
             // crash never leaves a half file that a later run would mistake for a finished one.
             string temp = target + ".copying";
-            await using (var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true))
-            await using (var dst = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+            await using (var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, StreamHelper.DefaultCopyBuffer, true))
+            await using (var dst = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, StreamHelper.DefaultCopyBuffer, true))
             {
                 await StreamHelper.CopyAsync(src, dst, n =>
                 {

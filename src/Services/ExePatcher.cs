@@ -133,13 +133,13 @@ public static class ExePatcher
     }
 
     /// <summary>
-    /// 4446 is the end of the closing byte run, 4442 plus 4; 4442 is the value offset 4438 plus the
-    /// 4 byte float.
+    /// True when both byte runs sit around the cap as in the stock client. The closing run starts
+    /// right after the 4 byte float, and the exe has to reach past its end.
     /// </summary>
     private static bool HasFrameRateSite(byte[] exe) =>
-        exe.Length > 4446
+        exe.Length > FrameRateValueOffset + 4 + FrameRateAfter.Length
         && exe.AsSpan(FrameRateValueOffset - FrameRateBefore.Length, FrameRateBefore.Length).SequenceEqual(FrameRateBefore)
-        && exe.AsSpan(4442, FrameRateAfter.Length).SequenceEqual(FrameRateAfter);
+        && exe.AsSpan(FrameRateValueOffset + 4, FrameRateAfter.Length).SequenceEqual(FrameRateAfter);
 
     /// <summary>
     /// Walks the PE header to the file header's Characteristics field, which is where the

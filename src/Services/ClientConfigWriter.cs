@@ -85,138 +85,138 @@ public static class ClientConfigWriter
     {
         // The table is rebuilt on every launch, so settings that are switched back on drop out of
         // the file rather than lingering.
-        var buf = new SectionTable { sections = new() };
+        var table = new SectionTable { Sections = new() };
 
         // --- game settings (ClientAudio) ---
         if (!s.SoundEnabled)
         {
             // With sound off, the speaker setup is ignored entirely.
-            AddOption("ClientAudio", "disableMiles=1", ref buf);
+            AddOption("ClientAudio", "disableMiles=1", ref table);
         }
         else if (!string.IsNullOrWhiteSpace(s.SpeakerSetup))
         {
-            AddOption("ClientAudio", $"soundProvider=\"{Clean(s.SpeakerSetup)}\"", ref buf);
+            AddOption("ClientAudio", $"soundProvider=\"{Clean(s.SpeakerSetup)}\"", ref table);
         }
 
         // --- game settings (ClientDirectInput) ---
-        AddOption("ClientDirectInput", "useJoystick=" + Flag(s.Joystick), ref buf);
+        AddOption("ClientDirectInput", "useJoystick=" + Flag(s.Joystick), ref table);
         // Force feedback is written as 0 whenever the joystick is off, whatever its own setting.
-        AddOption("ClientDirectInput", "enableForceFeedback=" + Flag(s.Joystick && s.ForceFeedback), ref buf);
+        AddOption("ClientDirectInput", "enableForceFeedback=" + Flag(s.Joystick && s.ForceFeedback), ref table);
 
         // Any value other than 1, including 0, adds the multi-instance switch.
         if (config.MaxClientInstances != 1)
         {
-            AddOption("SwgClient", "allowMultipleInstances=true", ref buf); // the client's own switch to lift its single-instance guard
+            AddOption("SwgClient", "allowMultipleInstances=true", ref table); // the client's own switch to lift its single-instance guard
         }
 
         if (s.SkipIntro)
         {
-            AddOption("ClientGame", "skipIntro=1", ref buf);
+            AddOption("ClientGame", "skipIntro=1", ref table);
         }
 
         if (!s.WorldPreload)
         {
-            AddOption("ClientGame", "preloadWorldSnapshot=0", ref buf);
+            AddOption("ClientGame", "preloadWorldSnapshot=0", ref table);
         }
 
         // --- game settings (ClientGraphics): renderer ---
-        AddOption("ClientGraphics", $"rasterMajor={(s.SafeRenderer ? 5 : 7)}", ref buf);
-        AddOption("ClientGraphics", "useSafeRenderer=" + Flag(s.SafeRenderer), ref buf);
+        AddOption("ClientGraphics", $"rasterMajor={(s.SafeRenderer ? 5 : 7)}", ref table);
+        AddOption("ClientGraphics", "useSafeRenderer=" + Flag(s.SafeRenderer), ref table);
 
         // --- game settings (ClientGraphics / Direct3d9): resolution, refresh, vsync ---
         var width = s.ScreenWidth > 0 ? s.ScreenWidth : 1920;
         var height = s.ScreenHeight > 0 ? s.ScreenHeight : 1080;
-        AddOption("ClientGraphics", $"screenWidth={width}", ref buf);
-        AddOption("ClientGraphics", $"screenHeight={height}", ref buf);
-        AddOption("ClientGraphics", "windowed=" + Flag(s.Windowed), ref buf);
+        AddOption("ClientGraphics", $"screenWidth={width}", ref table);
+        AddOption("ClientGraphics", $"screenHeight={height}", ref table);
+        AddOption("ClientGraphics", "windowed=" + Flag(s.Windowed), ref table);
         // Borderless only applies in windowed mode, so fullscreen always writes 0.
-        AddOption("ClientGraphics", "borderlessWindow=" + Flag(s.Windowed && s.Borderless), ref buf);
-        AddOption("ClientGraphics", "useHardwareMouseCursor=" + Flag(s.HardwareMouseCursor), ref buf);
+        AddOption("ClientGraphics", "borderlessWindow=" + Flag(s.Windowed && s.Borderless), ref table);
+        AddOption("ClientGraphics", "useHardwareMouseCursor=" + Flag(s.HardwareMouseCursor), ref table);
         if (s.LowDetailTextures)
         {
-            AddOption("ClientGraphics", "discardHighestMipMapLevels=1", ref buf);
-            AddOption("ClientGraphics", "discardHighestNormalMipMapLevels=1", ref buf);
+            AddOption("ClientGraphics", "discardHighestMipMapLevels=1", ref table);
+            AddOption("ClientGraphics", "discardHighestNormalMipMapLevels=1", ref table);
         }
 
         if (!s.BumpMapping)
         {
-            AddOption("ClientGraphics", "disableOptionTag=DOT3", ref buf);
-            AddOption("ClientTerrain", "dot3Terrain=0", ref buf);
+            AddOption("ClientGraphics", "disableOptionTag=DOT3", ref table);
+            AddOption("ClientTerrain", "dot3Terrain=0", ref table);
         }
 
         if (!s.MultiPassRendering)
         {
-            AddOption("ClientGraphics", "disableOptionTag=HIQL", ref buf);
+            AddOption("ClientGraphics", "disableOptionTag=HIQL", ref table);
         }
 
         if (!s.CharacterLod)
         {
-            AddOption("ClientSkeletalAnimation", "lodManagerEnable=0", ref buf);
+            AddOption("ClientSkeletalAnimation", "lodManagerEnable=0", ref table);
         }
 
         if (!s.TextureBaking)
         {
-            AddOption("ClientTextureRenderer", "disableTextureBaking=1", ref buf);
+            AddOption("ClientTextureRenderer", "disableTextureBaking=1", ref table);
         }
 
         if (!s.FastMouseCursor)
         {
-            AddOption("ClientUserInterface", "alwaysSetMouseCursor=1", ref buf);
+            AddOption("ClientUserInterface", "alwaysSetMouseCursor=1", ref table);
         }
 
         if (!s.VSync)
         {
-            AddOption("Direct3d9", "allowTearing=1", ref buf);
+            AddOption("Direct3d9", "allowTearing=1", ref table);
         }
 
         if (s.RefreshRate > 0)
         {
-            AddOption("Direct3d9", $"fullscreenRefreshRate={s.RefreshRate}", ref buf);
+            AddOption("Direct3d9", $"fullscreenRefreshRate={s.RefreshRate}", ref table);
         }
 
         // Any other value, including null, writes no shader caps and leaves the client's default.
         switch (s.ShaderVersion)
         {
             case "2.0":
-                AddOption("Direct3d9", "maxVertexShaderVersion=0x0200", ref buf);
-                AddOption("Direct3d9", "maxPixelShaderVersion=0x0200", ref buf);
+                AddOption("Direct3d9", "maxVertexShaderVersion=0x0200", ref table);
+                AddOption("Direct3d9", "maxPixelShaderVersion=0x0200", ref table);
                 break;
             case "1.4":
-                AddOption("Direct3d9", "maxVertexShaderVersion=0x0101", ref buf);
-                AddOption("Direct3d9", "maxPixelShaderVersion=0x0104", ref buf);
+                AddOption("Direct3d9", "maxVertexShaderVersion=0x0101", ref table);
+                AddOption("Direct3d9", "maxPixelShaderVersion=0x0104", ref table);
                 break;
             case "1.1":
-                AddOption("Direct3d9", "maxVertexShaderVersion=0x0101", ref buf);
-                AddOption("Direct3d9", "maxPixelShaderVersion=0x0101", ref buf);
+                AddOption("Direct3d9", "maxVertexShaderVersion=0x0101", ref table);
+                AddOption("Direct3d9", "maxPixelShaderVersion=0x0101", ref table);
                 break;
             case "off": // fixed-function path
-                AddOption("Direct3d9", "maxVertexShaderVersion=0", ref buf);
-                AddOption("Direct3d9", "maxPixelShaderVersion=0", ref buf);
+                AddOption("Direct3d9", "maxVertexShaderVersion=0", ref table);
+                AddOption("Direct3d9", "maxPixelShaderVersion=0", ref table);
                 break;
         }
 
         if (!s.AsyncLoader)
         {
-            AddOption("SharedFile", "enableAsynchronousLoader=0", ref buf);
+            AddOption("SharedFile", "enableAsynchronousLoader=0", ref table);
         }
 
         // --- game settings (SharedFile / SharedUtility): asset loading and the file cache ---
         if (!s.FileCaching)
         {
-            AddOption("SharedUtility", "disableFileCaching=1", ref buf);
+            AddOption("SharedUtility", "disableFileCaching=1", ref table);
         }
 
         // Unknown or null cache names fall back to "large", so the path is always one of three
         // files.
         var cache = s.MemoryCache is "small" or "medium" or "large" ? s.MemoryCache : "large";
-        AddOption("SharedUtility", "cache=misc/cache_" + cache + ".iff", ref buf);
+        AddOption("SharedUtility", "cache=misc/cache_" + cache + ".iff", ref table);
 
         // Written to the options file name exactly as configured.
         var sb = new StringBuilder();
         sb.AppendLine("# options.cfg - written by the launcher on every launch. Change these in the launcher's Settings.");
         // Sections are written in order of first mention, and their lines in the order they were
         // added.
-        foreach (var (section, lines) in buf.sections)
+        foreach (var (section, lines) in table.Sections)
         {
             sb.AppendLine();
             sb.AppendLine($"[{section}]");
@@ -244,11 +244,11 @@ public static class ClientConfigWriter
     {
         // Because the tuple is a value type, a missing section comes back as default with Lines
         // null. The list itself is a shared reference, so Add below reaches the stored entry.
-        var entry = table.sections.FirstOrDefault(x => x.Section == section);
+        var entry = table.Sections.FirstOrDefault(x => x.Section == section);
         if (entry.Lines is null)
         {
             entry = (section, new List<string>());
-            table.sections.Add(entry);
+            table.Sections.Add(entry);
         }
         entry.Lines.Add(line);
     }
@@ -256,7 +256,7 @@ public static class ClientConfigWriter
     /// <summary>Running options config for this launch, ordered sections of key=value lines.</summary>
     private struct SectionTable
     {
-        public List<(string Section, List<string> Lines)> sections;
+        public List<(string Section, List<string> Lines)> Sections;
     }
 
     /// <summary>

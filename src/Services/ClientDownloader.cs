@@ -93,8 +93,7 @@ public static class ClientDownloader
             }
 
             // Files that don't belong in the game at all are removed, rather than left over.
-            var stray = files.Where(f => f.Delete);
-            foreach (var file in stray)
+            foreach (var file in files.Where(f => f.Delete))
             {
                 string dead = Patcher.ResolveSafePath(root, file.Path);
                 if (File.Exists(dead))
@@ -147,10 +146,10 @@ public static class ClientDownloader
                     HttpCompletionOption.ResponseHeadersRead, ct);
                     response.EnsureSuccessStatusCode();
 
-                    await using (var rest = await response.Content.ReadAsStreamAsync(ct))
+                    await using (var src = await response.Content.ReadAsStreamAsync(ct))
                     await using (var dest = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, StreamHelper.DefaultCopyBuffer, useAsync: true))
                     {
-                        await StreamHelper.CopyAsync(rest, dest, n => ReportProgress(n, "Downloading"), ct);
+                        await StreamHelper.CopyAsync(src, dest, n => ReportProgress(n, "Downloading"), ct);
                     }
 
                     // A truncated or corrupted download can still be exactly the right length, so its
